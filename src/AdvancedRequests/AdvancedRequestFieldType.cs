@@ -1,0 +1,9 @@
+namespace FENREVIA.Framework.Backend.AdvancedRequests;
+public enum AdvancedRequestFieldType
+{
+    String,
+    Int,
+    Decimal,
+    DateTime,
+    Boolean
+}

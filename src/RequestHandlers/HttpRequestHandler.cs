@@ -1,0 +1,18 @@
+using HttpMultipartParser;
+using FENREVIA.Framework.Backend.Exceptions;
+using SuperSocket.Channel;
+
+namespace FENREVIA.Framework.Backend.RequestHandlers
+{
+	public abstract class HttpRequestHandler<TReq, TRes> : RequestHandler<TReq, TRes>, IHttpRequestHandler where TReq : class where TRes : class
+	{
+		public virtual async Task<object> HandleRequest(RequestHandlerContext rhContext, object request, Dictionary<string, FilePart> files)
+		{
+			var request2 = request as TReq;
+			if (request2 == null)
+				throw new InvalidRequestException("Invalid request");
+			return await HandleRequest(rhContext, request2, files);
+		}
+		public abstract Task<TRes> HandleRequest(RequestHandlerContext rhContext, TReq request, Dictionary<string, FilePart> files);
+	}
+}

@@ -1,0 +1,6 @@
+namespace FENREVIA.Framework.Backend.RequestHandlers;
+
+public enum UpdateSqlRequestStatus {
+    Success,
+    Error
+}
