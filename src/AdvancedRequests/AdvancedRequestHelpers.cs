@@ -228,7 +228,7 @@ public class AdvancedRequestHelpers
 		};
 	}
 
-	public static string GetAdvancedRequestSql(AdvancedRequestDTO request, bool count = false)
+	public static string GetAdvancedRequestSql(AdvancedRequestDTO request, bool count = false, bool includeLimits = true)
 	{
 		var selectsAndJoins = ResolveFieldsAndJoins(request.Type, request.Fields, request.Conditions);
 		var selectText = count ? "COUNT(*) as `count`" : selectsAndJoins.SelectText;
@@ -257,7 +257,7 @@ public class AdvancedRequestHelpers
 		if (!count && selectsAndJoins.GroupByText != null)
 			groupByText = "\nGROUP BY " + selectsAndJoins.GroupByText;
 
-		if (request.Length > 0 && !count)
+		if (request.Length > 0 && !count && includeLimits)
 		{
 			limitText = $"\nLIMIT {request.Length}";
 			offsetText = $" OFFSET {request.Start}";

@@ -1,6 +1,5 @@
 using FENREVIA.Framework.Backend.Models;
 using FENREVIA.Framework.Backend.Services.Peppol;
-using FENREVIA.Framework.Backend.Utils.Smtp;
 using LogiPrint.SDK;
 
 namespace FENREVIA.Framework.Backend.RequestHandlers

@@ -10,7 +10,7 @@ namespace FENREVIA.Framework.Backend.RequestHandlers
     /// <summary>
     /// Handler can belong to a Websocket connection or an HTTP request via API
     /// </summary>
-    public class RequestHandlerContext
+    public partial class RequestHandlerContext
     {
         public string? SessionId { get; set; }
         public string? LanguageCode { get; set; } = "en";
@@ -20,11 +20,11 @@ namespace FENREVIA.Framework.Backend.RequestHandlers
 
         public bool HasWrittenAuditLog { get; set; }
 
-        public void InitDatabase<D>() where D : BaseDatabase, new()
+        public virtual void InitDatabase<D>() where D : BaseDatabase, new()
         {
             Database = new D();
             if (HttpContext is not null && HttpContext.Request.QueryString["APP_DB_DATABASE-BACKEND"] is not null)
-                Database.Database = HttpContext.Request.QueryString["APP_DB_DATABASE-BACKEND"];
+                Database.DefaultDatabaseName = HttpContext.Request.QueryString["APP_DB_DATABASE-BACKEND"]!;
         }
 
     }

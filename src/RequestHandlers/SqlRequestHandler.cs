@@ -3,10 +3,8 @@ using FENREVIA.Framework.Backend.Exceptions;
 using FENREVIA.Framework.Backend.Models;
 using System.Text.Json.Serialization;
 using FENREVIA.Framework.Backend.RequestHandlers.Attributes;
-using FENREVIA.Framework.Backend.Utils.Transformation;
 using SuperSocket.Channel;
 using FENREVIA.Framework.Backend.Utils;
-using FENREVIA.Framework.Backend.Utils.Security;
 
 namespace FENREVIA.Framework.Backend.RequestHandlers
 {

@@ -3,7 +3,6 @@ using System.Linq.Expressions;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using FENREVIA.Framework.Backend.Data;
 using FENREVIA.Framework.Backend.Models;
 using FENREVIA.Framework.Backend.RequestHandlers;
 using FENREVIA.Framework.Backend.RequestHandlers.Attributes;

@@ -1,6 +1,5 @@
 using System.Security.Claims;
 using System.Text;
-using FENREVIA.Framework.Backend.Data;
 using FENREVIA.Framework.Backend.Exceptions;
 using FENREVIA.Framework.Backend.Models;
 using FENREVIA.Framework.Backend.RequestHandlers;

@@ -21,7 +21,7 @@ namespace FENREVIA.Framework.Backend.Utils
         /// <remarks>
         /// Reference: https://dev.mysql.com/doc/refman/8.0/en/data-types.html
         /// </remarks>
-        public static string FormatValue(object value, string arraySeparator = ",")
+        public static string FormatValue(this object value, string arraySeparator = ",")
         {
             if (value == null || value is DBNull || value is JsonElement && ((JsonElement)value).ValueKind == JsonValueKind.Null)
             {

@@ -1,0 +1,11 @@
+using System;
+
+namespace FENREVIA.Framework.Backend.Exceptions
+{
+    public class AdvancedRequestColumnNotDefinedException : AdvancedRequestException
+    {
+        public AdvancedRequestColumnNotDefinedException(string message) : base(message)
+        {
+        }
+    }
+}

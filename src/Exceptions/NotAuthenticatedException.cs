@@ -1,0 +1,11 @@
+using System;
+
+namespace FENREVIA.Framework.Backend.Exceptions
+{
+    public class NotAuthenticatedException : Exception
+    {
+        public NotAuthenticatedException() : base("Authentication needed: no user is signed in")
+        {
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace FENREVIA.Framework.Backend.Exceptions
+{
+    public class RequestHandlerException : Exception
+    {
+        public RequestHandlerException(string message) : base(message)
+        {
+        }
+    }
+}
