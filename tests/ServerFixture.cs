@@ -110,11 +110,9 @@ public class ServerFixture
             Name = "User " + name,
             Password = AuthService.EncryptPassword(Password),
             IsAdmin = isAdmin,
-            IdProfile = profile?.Id,
+            Profile = profile,
             Permissions = permissions ?? []
         };
-        if (profile != null && database.UserProfiles.Find(profile.Id) == null)
-            database.UserProfiles.Add(profile);
         database.Users.Add(user);
         database.SaveChanges();
         return user;

@@ -57,7 +57,7 @@ public static class AuthService
         var encryptedPassword = EncryptPassword(password);
 
         var user =
-            rhContext.Database.Users.FirstOrDefault(
+            rhContext.Database.Users.Include(user => user.Profile).FirstOrDefault(
                 user => (user.Username == username || user.Email == username) && user.Password == encryptedPassword);
 
         if (user == null)
@@ -104,7 +104,7 @@ public static class AuthService
         var userSession = rhContext.Database.UserSessions
             .Include(session => session.User)
                 .ThenInclude(user => user.Profile)
-
+            .NotDeleted()
             .FirstOrDefault(session => session.Id.ToString() == tokenId)
             ;
 

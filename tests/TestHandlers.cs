@@ -1,0 +1,17 @@
+using FENREVIA.Framework.Backend.RequestHandlers;
+using FENREVIA.Framework.Backend.RequestHandlers.Attributes;
+
+namespace FENREVIA.Framework.Backend.Tests;
+
+public class EmptyDTO
+{
+}
+
+/// <summary>
+/// Needs two permissions, from the user or from the profile.
+/// </summary>
+[PermissionsNeeded("documents.read", "documents.write")]
+public class EditDocumentsRequestHandler : WebSocketRequestHandler<EmptyDTO, EmptyDTO>
+{
+    public override Task<EmptyDTO> HandleRequest(RequestHandlerContext rhContext, EmptyDTO request) => Task.FromResult(new EmptyDTO());
+}
