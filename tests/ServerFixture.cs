@@ -12,7 +12,8 @@ using Xunit;
 namespace FENREVIA.Framework.Backend.Tests;
 
 /// <summary>
-/// One database for all tests, recreated with the test models, and one WebSocketServer on a free port.
+/// One database for all tests, recreated with the test models, and two WebSocket servers on free
+/// ports: one on BaseDatabase, one on the caller's TestDatabase.
 /// </summary>
 public class ServerFixture
 {
@@ -20,6 +21,8 @@ public class ServerFixture
 
     public WebSocketServer<BaseDatabase> Server { get; }
     public int WebSocketPort { get; }
+    public WebSocketServer<TestDatabase> CallerServer { get; }
+    public int CallerWebSocketPort { get; }
 
     public ServerFixture()
     {
@@ -32,12 +35,20 @@ public class ServerFixture
             database.Database.EnsureCreated();
         }
 
-        WebSocketPort = FreePort();
         Environment.Set("WEBSOCKET_IP", "127.0.0.1");
-        Environment.Set("WEBSOCKET_PORT", WebSocketPort.ToString());
+        WebSocketPort = FreePort();
         Server = new WebSocketServer<BaseDatabase>(typeof(ServerFixture).Assembly);
-        Server.Start();
-        WaitForPort(WebSocketPort);
+        Start(Server.Start, WebSocketPort);
+        CallerWebSocketPort = FreePort();
+        CallerServer = new WebSocketServer<TestDatabase>(typeof(ServerFixture).Assembly);
+        Start(CallerServer.Start, CallerWebSocketPort);
+    }
+
+    private static void Start(Action start, int port)
+    {
+        Environment.Set("WEBSOCKET_PORT", port.ToString());
+        start();
+        WaitForPort(port);
     }
 
     public static int FreePort()
@@ -66,10 +77,11 @@ public class ServerFixture
         throw new TimeoutException($"Nothing listens on port {port}");
     }
 
-    public async Task<ClientWebSocket> ConnectAsync()
+    public async Task<ClientWebSocket> ConnectAsync(bool callerDatabase = false)
     {
         var socket = new ClientWebSocket();
-        await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{WebSocketPort}/"), CancellationToken.None);
+        var port = callerDatabase ? CallerWebSocketPort : WebSocketPort;
+        await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/"), CancellationToken.None);
         return socket;
     }
 
@@ -121,9 +133,9 @@ public class ServerFixture
     /// <summary>
     /// A new connection signed in as the given user.
     /// </summary>
-    public async Task<ClientWebSocket> SignInAsync(User user)
+    public async Task<ClientWebSocket> SignInAsync(User user, bool callerDatabase = false)
     {
-        var socket = await ConnectAsync();
+        var socket = await ConnectAsync(callerDatabase);
         var reply = await SendAsync(socket, "Login", new { username = user.Username, password = Password });
         Assert.Equal((int)LoginStatus.Success, reply.GetProperty("status").GetInt32());
         return socket;

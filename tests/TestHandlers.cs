@@ -1,5 +1,6 @@
 using FENREVIA.Framework.Backend.RequestHandlers;
 using FENREVIA.Framework.Backend.RequestHandlers.Attributes;
+using FENREVIA.Framework.Backend.RequestHandlers.Generic;
 
 namespace FENREVIA.Framework.Backend.Tests;
 
@@ -14,4 +15,16 @@ public class EmptyDTO
 public class EditDocumentsRequestHandler : WebSocketRequestHandler<EmptyDTO, EmptyDTO>
 {
     public override Task<EmptyDTO> HandleRequest(RequestHandlerContext rhContext, EmptyDTO request) => Task.FromResult(new EmptyDTO());
+}
+
+public class ArchiveDocumentsRequestHandler : GenericArchiveRequestHandler<Document>
+{
+}
+
+public class GetAllDocumentsRequestHandler : GenericGetAllArchivableRequestHandler<Document>
+{
+}
+
+public class UpdateDocumentsSqlRequestHandler : UpdateSqlRequestHandler<Document>
+{
 }

@@ -116,6 +116,7 @@ public class AdvancedRequestHelpers
 				RequireExactly(operands, 1, "ISNOTNULL");
 				return "NOT(ISNULL(" + operands[0] + "))";
 			case "JSONOBJECT":
+			case "JSON_OBJECT":
 				RequireAtLeast(operands, 2, "JSONOBJECT");
 				return "JSON_OBJECT((" + string.Join("), (", operands) + "))";
 			case "LENGTH":
@@ -125,6 +126,7 @@ public class AdvancedRequestHelpers
 				RequireExactly(operands, 2, "LIKE");
 				return $"(({operands[0]}) LIKE ({operands[1]}))";
 			case "NOTLIKE":
+			case "NOT LIKE":
 				RequireExactly(operands, 2, "NOTLIKE");
 				return $"(({operands[0]}) NOT LIKE ({operands[1]}))";
 			case "MODULO":
@@ -218,6 +220,9 @@ public class AdvancedRequestHelpers
 			else
 				hasGroupBy = true;
 		}
+
+		foreach (var condition in conditions ?? [])
+			Condition.ResolveConditionFields(typeName, condition, joins);
 
 		return new ResolveFieldsAndJoinsResult
 		{

@@ -35,9 +35,9 @@ public abstract class GenericGetAllArchivableRequestHandler<TEntity, TReq, TRes>
         IQueryable<TEntity> queryable = QueryableGetter(rhContext) ?? throw new Exception($"DbSet for {typeof(TEntity).Name} not found");
 
         //Filter archived
-        if (request.IncludeArchived == true)
+        if (request.IncludeArchived != true)
         {
-            queryable = queryable.Where(e => e.Archived == true);
+            queryable = queryable.Where(e => e.Archived != true);
         }
 
         //Get all non-deleted entities
