@@ -134,6 +134,7 @@ namespace FENREVIA.Framework.Backend
             rhContext.HasWrittenAuditLog = false;
             var startedAt = DateTime.UtcNow;
             object? requestDto = null;
+            string? requestedEntityId = null;
             
             try
             {
@@ -159,22 +160,24 @@ namespace FENREVIA.Framework.Backend
                 requestDto = ((handler.RequestType != null && data.HasValue)
                     ? JsonSerializer.Deserialize(data.Value.GetRawText() ?? "", handler.RequestType, JsonUtils.JsonOptions)
                     : null)!;
+                // Taken before the handler runs, since a save handler gives a new entity its id.
+                requestedEntityId = TryExtractEntityId(requestDto);
 
                 //
                 // Call request handler & return response
                 //
                 var response = handler.HandleRequest(rhContext, requestDto, files).GetAwaiter().GetResult();
-                TryWriteAutomaticAuditLog(rhContext, handler, requestDto, response, files, startedAt, null);
+                TryWriteAutomaticAuditLog(rhContext, handler, requestDto, requestedEntityId, response, files, startedAt, null);
                 return response;
             }
             catch (RawHttpRequestHandlerException)
             {
-                TryWriteAutomaticAuditLog(rhContext, handler, requestDto, null, files, startedAt, true, "RawResponse");
+                TryWriteAutomaticAuditLog(rhContext, handler, requestDto, requestedEntityId, null, files, startedAt, true, "RawResponse");
                 throw;
             }
             catch (Exception exception)
             {
-                TryWriteAutomaticAuditLog(rhContext, handler, requestDto, null, files, startedAt, false, null, exception.Message);
+                TryWriteAutomaticAuditLog(rhContext, handler, requestDto, requestedEntityId, null, files, startedAt, false, null, exception.Message);
                 TryWriteAutomaticErrorMonitoring(rhContext, handler, requestDto, files, exception);
                 throw;
             }
@@ -201,6 +204,7 @@ namespace FENREVIA.Framework.Backend
             RequestHandlerContext rhContext,
             IRequestHandler handler,
             object? requestDto,
+            string? requestedEntityId,
             object? responseDto,
             Dictionary<string, FilePart>? files,
             DateTime startedAt,
@@ -223,7 +227,7 @@ namespace FENREVIA.Framework.Backend
             var entityId = TryExtractEntityId(requestDto);
             var copyOfId = TryExtractCopyOfId(requestDto);
 
-            var action = ResolveSemanticAction(handler.Name, entityId, copyOfId);
+            var action = ResolveSemanticAction(handler.Name, requestedEntityId, copyOfId);
 
             AuditLogService.LogAsync(rhContext, new AuditLogWriteOptions
             {

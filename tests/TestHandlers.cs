@@ -28,3 +28,17 @@ public class GetAllDocumentsRequestHandler : GenericGetAllArchivableRequestHandl
 public class UpdateDocumentsSqlRequestHandler : UpdateSqlRequestHandler<Document>
 {
 }
+
+public class FailRequestDTO
+{
+    public string Code { get; set; } = "";
+}
+
+/// <summary>
+/// Always throws, with a message made from the request.
+/// </summary>
+public class FailRequestHandler : WebSocketRequestHandler<FailRequestDTO, EmptyDTO>
+{
+    public override Task<EmptyDTO> HandleRequest(RequestHandlerContext rhContext, FailRequestDTO request) =>
+        throw new InvalidOperationException("Failure " + request.Code);
+}
