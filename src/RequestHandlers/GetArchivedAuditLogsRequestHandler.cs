@@ -82,10 +82,10 @@ public class GetArchivedAuditLogsRequestHandler :
         column switch
         {
             "Id"             => query.Select(log => log.Id.ToString()),
-            "CreatedAt"      => query.Select(log => log.CreatedAt.ToString("O")),
-            "ArchivedAt"     => query.Select(log => log.ArchivedAt.ToString("O")),
+            "CreatedAt"      => query.Select(log => log.CreatedAt.ToString()),
+            "ArchivedAt"     => query.Select(log => log.ArchivedAt.ToString()),
             "CorrelationId"  => query.Select(log => log.CorrelationId == null ? null : log.CorrelationId.ToString()),
-            "DeletedAt"      => query.Select(log => log.DeletedAt.HasValue ? log.DeletedAt.Value.ToString("O") : null),
+            "DeletedAt"      => query.Select(log => log.DeletedAt.HasValue ? log.DeletedAt.Value.ToString() : null),
             "Action"         => query.Select(log => log.Action),
             "EntityType"     => query.Select(log => log.EntityType),
             "EntityId"       => query.Select(log => log.EntityId),

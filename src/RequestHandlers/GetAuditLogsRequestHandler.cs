@@ -103,9 +103,9 @@ public class GetAuditLogsRequestHandler : AuditLogQueryHandlerBase<AuditLog>
         => column switch
         {
             "Id" => query.Select(log => log.Id.ToString()),
-            "CreatedAt" => query.Select(log => log.CreatedAt.ToString("O")),
+            "CreatedAt" => query.Select(log => log.CreatedAt.ToString()),
             "CorrelationId" => query.Select(log => log.CorrelationId == null ? null : log.CorrelationId.ToString()),
-            "DeletedAt" => query.Select(log => log.DeletedAt == null ? null : log.DeletedAt.Value.ToString("O")),
+            "DeletedAt" => query.Select(log => log.DeletedAt == null ? null : log.DeletedAt.Value.ToString()),
             "Action" => query.Select(log => log.Action),
             "EntityType" => query.Select(log => log.EntityType),
             "EntityId" => query.Select(log => log.EntityId),

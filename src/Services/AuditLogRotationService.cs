@@ -334,7 +334,8 @@ public sealed class AuditLogRotationService : IDisposable
                         ArchivedAt = now
                     }));
 
-                    await db.SaveChangesAsync();
+                    // The token overload skips BaseDatabase's timestamps, so the rows keep their CreatedAt.
+                    await db.SaveChangesAsync(cancellationToken);
 
                     // Delete every Id that is now (or already was) in the
                     // archive table.
