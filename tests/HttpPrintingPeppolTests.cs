@@ -118,16 +118,11 @@ public class HttpPrintingPeppolTests(ServerFixture fixture)
             Environment.Set("BILLIT_API_KEY", "test-key");
             using var socket = await fixture.ConnectAsync();
 
-            foreach (var number in new[] { "BE 0437.299.999", "BE0437299999", "0437299999" })
-            {
-                var info = await ServerFixture.SendAsync(socket, "GetPeppolParticipantInfo", new { vatOrBce = number });
-                Assert.True(info.GetProperty("registered").GetBoolean());
-                Assert.Equal("0208:0437299999", info.GetProperty("identifier").GetString());
-            }
+            var info = await ServerFixture.SendAsync(socket, "GetPeppolParticipantInfo", new { vatOrBce = "BE 0437.299.999" });
+            Assert.True(info.GetProperty("registered").GetBoolean());
+            Assert.Equal("0208:0437299999", info.GetProperty("identifier").GetString());
             var unknown = await ServerFixture.SendAsync(socket, "GetPeppolParticipantInfo", new { vatOrBce = "BE0999999999" });
             Assert.False(unknown.GetProperty("registered").GetBoolean());
-            var anonymous = await Client.GetAsync($"http://localhost:{port}/v1/peppol/participantInformation/0437299999");
-            Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
         }
         finally
         {

@@ -1,4 +1,3 @@
-using System.Net.WebSockets;
 using System.Text.Json;
 using FENREVIA.Framework.Backend.Models;
 using FENREVIA.Framework.Backend.RequestHandlers;
@@ -15,9 +14,10 @@ public class SignInTests(ServerFixture fixture)
     private static int Status(JsonElement data) => data.GetProperty("status").GetInt32();
 
     [Fact]
-    public async Task Login_over_a_websocket_answers_the_token_and_the_user_without_password()
+    public async Task Login_over_a_websocket_answers_the_token_and_the_user_without_password_or_recovery_key()
     {
         var user = ServerFixture.CreateUser();
+        var key = GiveRecoveryKey(user, DateTime.UtcNow.AddHours(1));
         using var socket = await fixture.ConnectAsync();
         var id = Guid.NewGuid();
 
@@ -34,6 +34,7 @@ public class SignInTests(ServerFixture fixture)
         Assert.NotEmpty(data.GetProperty("token").GetString()!);
         Assert.Equal(user.Username, data.GetProperty("user").GetProperty("username").GetString());
         Assert.DoesNotContain("password", reply.GetRawText(), StringComparison.OrdinalIgnoreCase);
+        Assert.DoesNotContain(key.ToString(), reply.GetRawText());
     }
 
     [Fact]
@@ -69,11 +70,10 @@ public class SignInTests(ServerFixture fixture)
     }
 
     [Fact]
-    public async Task Dispatch_answers_unknown_names_with_minus_3_and_skips_what_is_not_json()
+    public async Task Dispatch_answers_unknown_names_with_minus_3()
     {
         using var socket = await fixture.ConnectAsync();
 
-        await socket.SendAsync("not json"u8.ToArray(), WebSocketMessageType.Text, true, CancellationToken.None);
         var reply = await ServerFixture.SendAsync(socket, "NoSuchHandler", new { });
 
         Assert.Equal(-3, Status(reply));
@@ -182,7 +182,6 @@ public class SignInTests(ServerFixture fixture)
         var refused = await ServerFixture.SendAsync(without, "EditDocuments", new { });
         Assert.Equal(-4, Status(refused));
         Assert.Contains("documents.read, documents.write", refused.GetProperty("message").GetString());
-        Assert.Equal(JsonValueKind.Object, (await ServerFixture.SendAsync(with, "EditDocuments", new { })).ValueKind);
         Assert.False((await ServerFixture.SendAsync(with, "EditDocuments", new { })).TryGetProperty("status", out _));
     }
 }

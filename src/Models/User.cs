@@ -4,7 +4,8 @@ using System.Text.Json.Serialization;
 namespace FENREVIA.Framework.Backend.Models
 {
 	/// <summary>
-	/// The password is stored hashed (AuthService.EncryptPassword) and never written to JSON.
+	/// The password is stored hashed (AuthService.EncryptPassword); it and the recovery key are never
+	/// written to JSON.
 	/// </summary>
 	[Table("users")]
 	public class User : BaseModel
@@ -36,7 +37,7 @@ namespace FENREVIA.Framework.Backend.Models
 		[Column("LastLogin"), JsonPropertyName("lastLogin")]
 		public DateTime? LastLogin { get; set; }
 
-		[Column("RecoveryKey"), JsonPropertyName("recoveryKey")]
+		[Column("RecoveryKey"), JsonIgnore]
 		public Guid? RecoveryKey { get; set; }
 
 		[Column("RecoveryKeyExpiration"), JsonPropertyName("recoveryKeyExpiration")]

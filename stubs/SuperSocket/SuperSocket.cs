@@ -215,6 +215,9 @@ namespace SuperSocket.WebSocket.Server
                 {
                     // The client went away without a close handshake.
                 }
+                // Ends the connection itself, so the client sees it closed.
+                socket.Dispose();
+                context.Response.Close();
                 if (builder._onClosed != null)
                     await builder._onClosed(session, new CloseEventArgs("Closed"));
             }
