@@ -114,7 +114,7 @@ public class HttpPrintingPeppolTests(ServerFixture fixture)
         try
         {
             ServerFixture.WaitForPort(port);
-            Environment.Set("BILLIT_API_URL", $"http://localhost:{port}");
+            Environment.Set("BILLIT_API_URL", $"http://127.0.0.1:{port}");
             Environment.Set("BILLIT_API_KEY", "test-key");
             using var socket = await fixture.ConnectAsync();
 

@@ -1,7 +1,7 @@
 // Stand-in for the Billit API, which cannot be reached from here. It answers
 // GET /v1/peppol/participantInformation/{VAT or CBE} from registry.txt beside it (one Belgian
 // enterprise number a line) and refuses requests without an ApiKey header with 401.
-// Usage: dotnet run --project stubs/BillitApi -- [port]   (port 5080 by default, on localhost)
+// Usage: dotnet run --project stubs/BillitApi -- [port]   (port 5080 by default, on 127.0.0.1)
 using System.Net;
 using System.Text.Json;
 
@@ -14,9 +14,9 @@ var registry = File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "registr
     .ToHashSet();
 
 var listener = new HttpListener();
-listener.Prefixes.Add($"http://localhost:{port}/");
+listener.Prefixes.Add($"http://127.0.0.1:{port}/");
 listener.Start();
-Console.WriteLine($"Billit API stand-in listening on http://localhost:{port}/");
+Console.WriteLine($"Billit API stand-in listening on http://127.0.0.1:{port}/");
 
 while (true)
 {
