@@ -43,6 +43,7 @@ public class AdministrationTests(ServerFixture fixture)
         {
             var stored = database.Users.Single(u => u.Username == username);
             Assert.Equal(AuthService.EncryptPassword("First-1"), stored.Password);
+            Assert.Equal(stored.Id, created.GetProperty("data").GetProperty("id").GetGuid());
             id = stored.Id;
         }
 
@@ -242,7 +243,8 @@ public class AdministrationTests(ServerFixture fixture)
                 FieldDTO.Concat(new FieldDTO("username"), "!").WithAlias("shout"),
                 FieldDTO.If(FieldDTO.Equals(new FieldDTO("isAdmin"), true), "yes", "no").WithAlias("admin"),
                 FieldDTO.JsonObject("name", new FieldDTO("username")).WithAlias("json"),
-                FieldDTO.NotLike(new FieldDTO("username"), "%b").WithAlias("notB")
+                FieldDTO.NotLike(new FieldDTO("username"), "%b").WithAlias("notB"),
+                FieldDTO.Add(FieldDTO.Length(new FieldDTO("username")), 1L).WithAlias("nextLength")
             ],
             Conditions = [mine],
             OrderBy = [new OrderByDTO { Field = "username" }],
@@ -270,6 +272,7 @@ public class AdministrationTests(ServerFixture fixture)
         Assert.Equal(("no", "yes"), ((string)rows[0]["admin"], (string)rows[1]["admin"]));
         Assert.Contains(prefix + "a", (string)rows[0]["json"]);
         Assert.Equal((1L, 0L), (Convert.ToInt64(rows[0]["notB"]), Convert.ToInt64(rows[1]["notB"])));
+        Assert.Equal(prefix.Length + 2L, Convert.ToInt64(rows[0]["nextLength"]));
         Assert.Equal(new[] { 1L, 2L }, groups.Select(g => Convert.ToInt64(g["n"])));
         Assert.Equal(2, count);
     }

@@ -18,7 +18,7 @@ public class AdvancedRequestHelpers
 		if (field.ConstantValue != null)
 		{
 			object constant = field.ConstantValue;
-			var isScalar = constant is string or int or float or double or decimal or DateTime or bool
+			var isScalar = constant is string or int or long or float or double or decimal or DateTime or bool
 				|| constant is JsonElement
 				{
 					ValueKind: JsonValueKind.String or JsonValueKind.Number or JsonValueKind.True or JsonValueKind.False

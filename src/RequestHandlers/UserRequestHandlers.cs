@@ -74,7 +74,7 @@ public class SaveUserRequestHandler : WebSocketRequestHandler<SaveUserRequestDTO
         return new SaveUserResponseDTO
         {
             Status = SaveUserStatus.Success,
-            Data = requestDto.Data
+            Data = data
         };
     }
 }
