@@ -248,7 +248,7 @@ public static class DatabaseExtensions
     public static IIncludableQueryable<TEntity, IEnumerable<TProperty>> IncludeNotDeleted<TEntity, TProperty>(this IQueryable<TEntity> queryable, Expression<Func<TEntity, IEnumerable<TProperty>>> navigationPropertyPath) where TEntity : class where TProperty : BaseModel
     {
         // Define parameter expressions for the lambda expressions
-        var param1 = Expression.Parameter(typeof(TEntity), "e");
+        var param1 = navigationPropertyPath.Parameters[0];
         // The filter is built as an expression tree so EF Core can translate it inside Include.
         // TProperty needs a DeletedAt of type DateTime?, or building the comparison throws.
         var param2 = Expression.Parameter(typeof(TProperty), "p");

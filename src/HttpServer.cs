@@ -36,7 +36,7 @@ namespace FENREVIA.Framework.Backend
         /// </summary>
         int _StartTries = 0;
 
-        readonly System.Net.HttpListener _httpListener = new();
+        System.Net.HttpListener _httpListener = new();
 
         public readonly HttpMessageHandler MessageHandler = new();
 
@@ -96,30 +96,37 @@ namespace FENREVIA.Framework.Backend
         /// </summary>
         private void TryToStart()
         {
-            try
+            while (_StartTries < MAX_START_TRIES)
             {
-                while (_StartTries < MAX_START_TRIES)
+                var prefixes = _httpListener.Prefixes.ToArray();
+                try
                 {
                     Console.WriteLine($"[HTTP] Trying to start server ({_StartTries + 1}/{MAX_START_TRIES})...");
                     _httpListener.Start();
                     Console.WriteLine("[HTTP] Server started on " + string.Join(", ", _httpListener.Prefixes));
 
-                    Thread t = new Thread(Listen);
+                    // Listen returns once Stop ends the listening
+                    Thread t = new Thread(() => Listen().GetAwaiter().GetResult());
                     t.Start();
                     t.Join();
+                    return;
                 }
+                catch (Exception e)
+                {
+                    Console.WriteLine("[HTTP] Exception: " + e.GetType().Name + " - " + e.Message);
+                    Console.WriteLine(e.StackTrace);
 
-                Console.WriteLine($"[HTTP] SERVER DID NOT START AFTER {_StartTries} ATTEMPTS");
+                    // A listener that fails to start is closed, so the next try takes a new one
+                    _httpListener = new();
+                    foreach (var prefix in prefixes)
+                        _httpListener.Prefixes.Add(prefix);
+                    _StartTries++;
+                    Console.WriteLine("[HTTP] Server stopped, retrying in 5 seconds...");
+                    Thread.Sleep(5000);
+                }
             }
-            catch (Exception e)
-            {
-                Console.WriteLine("[HTTP] Exception: " + e.GetType().Name + " - " + e.Message);
-                Console.WriteLine(e.StackTrace);
-                
-                _StartTries++;
-                Console.WriteLine("[HTTP] Server stopped, retrying in 5 seconds...");
-                Thread.Sleep(5000);
-            }
+
+            Console.WriteLine($"[HTTP] SERVER DID NOT START AFTER {_StartTries} ATTEMPTS");
         }
 
         /// <summary>
@@ -135,7 +142,7 @@ namespace FENREVIA.Framework.Backend
         /// <summary>
         /// Listen for HTTP events
         /// </summary>
-        private async void Listen()
+        private async Task Listen()
         {
             while (_httpListener.IsListening)
             {
@@ -208,6 +215,10 @@ namespace FENREVIA.Framework.Backend
                         catch (RawHttpRequestHandlerException)
                         {
                             // no-op
+                        }
+                        catch (Exception e)
+                        {
+                            HttpUtils.WriteErrorToResponse(httpContext.Response, 400, "InvalidRequest", e.Message);
                         }
                     }
 

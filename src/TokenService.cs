@@ -3,6 +3,7 @@ using FENREVIA.Framework.Backend.Models;
 using Microsoft.IdentityModel.Tokens;
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
+using System.Security.Cryptography;
 using System.Text;
 
 namespace FENREVIA.Framework.Backend;
@@ -16,8 +17,9 @@ public static class TokenService
     /// <summary>
     /// The secret is padded with underscores or cut so the key is always exactly 32 ASCII bytes
     /// (256 bits), the size HMAC-SHA256 signing expects; characters past the 32nd are ignored.
+    /// Without JWT_SECRET, a random secret is made at start, so tokens last as long as the process.
     /// </summary>
-    private static SecurityKey SecurityKey = new SymmetricSecurityKey(Encoding.ASCII.GetBytes(Environment.Get("JWT_SECRET", "DefaultJwtSecret").PadRight(32, '_').Substring(0, 32)));
+    private static SecurityKey SecurityKey = new SymmetricSecurityKey(Encoding.ASCII.GetBytes((Environment.Get("JWT_SECRET") ?? Convert.ToBase64String(RandomNumberGenerator.GetBytes(24))).PadRight(32, '_').Substring(0, 32)));
     /// <summary>
     /// Issuer and audience are not checked, so any token signed with this key and still within its
     /// lifetime passes signature validation.

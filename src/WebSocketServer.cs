@@ -10,6 +10,7 @@ using SuperSocket.Server;
 using SuperSocket.WebSocket;
 using SuperSocket.WebSocket.Server;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Text.Json;
 
 namespace FENREVIA.Framework.Backend;
@@ -61,36 +62,41 @@ public class WebSocketServer<D> where D : BaseDatabase, new()
 
     private void TryToStart()
     {
-        try
+        // The loop only ends once _StartTries reaches the limit; a run that returns without
+        // throwing starts the server again without counting an attempt.
+        while (_StartTries < MAX_START_TRIES)
         {
-            // The loop only ends once _StartTries reaches the limit; a run that returns without
-            // throwing starts the server again without counting an attempt.
-            while (_StartTries < MAX_START_TRIES)
+            try
             {
                 Console.WriteLine($"[WS] Trying to start server ({_StartTries + 1}/{MAX_START_TRIES})...");
 
                 // Each attempt runs the host on its own thread and joins it, so the loop blocks
-                // until that host stops.
-                var thread = new Thread(new ThreadStart(Run));
+                // until that host stops; what the host throws is thrown again here.
+                ExceptionDispatchInfo? failure = null;
+                var thread = new Thread(() =>
+                {
+                    try { Run(); }
+                    catch (Exception exception) { failure = ExceptionDispatchInfo.Capture(exception); }
+                });
                 thread.Start();
 
                 thread.Join();
+                failure?.Throw();
             }
+            catch (Exception exception)
+            {
+                Console.WriteLine("[WS] Exception: " + exception.GetType().Name + " - " + exception.Message);
+                Console.WriteLine(exception.StackTrace);
 
-            Console.WriteLine($"[WS] SERVER DID NOT START AFTER {_StartTries} ATTEMPTS");
+                // Each failed attempt is counted, then the loop waits and tries again.
+                _StartTries++;
+
+                Console.WriteLine("[WS] Server stopped, retrying in 5 seconds...");
+                Thread.Sleep(5000);
+            }
         }
-        catch (Exception exception)
-        {
-            Console.WriteLine("[WS] Exception: " + exception.GetType().Name + " - " + exception.Message);
-            Console.WriteLine(exception.StackTrace);
 
-            // An exception from the loop itself counts as one failed attempt, after which the
-            // method waits and returns without entering the loop again.
-            _StartTries++;
-
-            Console.WriteLine("[WS] Server stopped, retrying in 5 seconds...");
-            Thread.Sleep(5000);
-        }
+        Console.WriteLine($"[WS] SERVER DID NOT START AFTER {_StartTries} ATTEMPTS");
     }
 
     /// <summary>
@@ -171,7 +177,7 @@ public class WebSocketServer<D> where D : BaseDatabase, new()
                     try
                     {
                         // The file is read only to test that it exists and is readable; on failure
-                        // TLS is left off and the listener starts without encryption.
+                        // this start attempt fails, so the listener never starts without encryption.
                         File.ReadAllText(certFile);
                         configArray.Add($"serverOptions:listeners:0:security", "Tls12");
                         configArray.Add($"serverOptions:listeners:0:certificateOptions:filePath", certFile);
@@ -183,11 +189,13 @@ public class WebSocketServer<D> where D : BaseDatabase, new()
                     catch (FileNotFoundException)
                     {
                         Console.WriteLine("[ERROR] SSL certificate file not found: " + certFile);
+                        throw;
                     }
                     catch (Exception exception)
                     {
                         Console.WriteLine("[ERROR] Cannot access SSL certificate: " + certFile);
                         Console.WriteLine(exception.ToString());
+                        throw;
                     }
                 }
 

@@ -131,6 +131,8 @@ public class AdministrationTests(ServerFixture fixture)
         Assert.Equal(new[] { prefix + "c" }, Usernames(page));
         Assert.Equal(2, page.GetProperty("count").GetInt64());
         Assert.Equal(2, page.GetProperty("totals").GetProperty("isAdmin").GetDecimal());
+        var flags = await ServerFixture.SendAsync(admin, "GetUsersSql", new { columns = new[] { "isAdmin" }, unique = true, getCount = true });
+        Assert.Equal((2, 2L), (flags.GetProperty("data").GetArrayLength(), flags.GetProperty("count").GetInt64()));
         Assert.Equal(new[] { prefix + "b", prefix + "c" }, Usernames(await Query(new { field = "username", @operator = "in", value = new[] { prefix + "b", prefix + "c" } })));
         Assert.Equal(new[] { prefix + "a", prefix + "b" }, Usernames(await Query(new { field = "username", @operator = "between", value = new[] { prefix + "a", prefix + "b" } })));
         Assert.Equal(new[] { prefix + "d" }, Usernames(await Query(new
@@ -185,9 +187,10 @@ public class AdministrationTests(ServerFixture fixture)
     {
         using var admin = await AdminAsync(callerDatabase: true);
         var existing = new Document { Title = "before", Pages = 3 };
+        var untouched = new Document { Title = "untouched" };
         using (var database = new TestDatabase())
         {
-            database.Documents.Add(existing);
+            database.Documents.AddRange(existing, untouched);
             database.SaveChanges();
         }
         var owner = ServerFixture.CreateUser();
@@ -198,12 +201,13 @@ public class AdministrationTests(ServerFixture fixture)
             type = "Document",
             added = new Dictionary<Guid, object>
             {
-                [added] = new { Title = "added", Pages = 12, Price = 9.5, PublishedAt = "2026-01-02T03:04:05", IsPublic = true, IdOwner = owner.Id },
+                [added] = new { Title = "added", Pages = 12, Price = 9.5, PublishedAt = "2026-01-02T03:04:05", IsPublic = true, IdOwner = owner.Id, Views = 5000000000L },
                 [wrong] = new { Title = "wrong", Pages = "many" }
             },
             updated = new Dictionary<Guid, object>
             {
                 [existing.Id] = new { Title = "after", Pages = (int?)null },
+                [untouched.Id] = new { Title = "half", Pages = "many" },
                 [missing] = new { Title = "nothing" }
             }
         });
@@ -213,11 +217,13 @@ public class AdministrationTests(ServerFixture fixture)
         Assert.Equal(1, results.GetProperty(wrong.ToString()).GetProperty("status").GetInt32());
         Assert.Equal(0, results.GetProperty(existing.Id.ToString()).GetProperty("status").GetInt32());
         Assert.Equal(1, results.GetProperty(missing.ToString()).GetProperty("status").GetInt32());
+        Assert.Equal(1, results.GetProperty(untouched.Id.ToString()).GetProperty("status").GetInt32());
         using var database2 = new TestDatabase();
         var stored = database2.Documents.Single(d => d.Title == "added" && d.IdOwner == owner.Id);
-        Assert.Equal((12, 9.5m, new DateTime(2026, 1, 2, 3, 4, 5), true), (stored.Pages!.Value, stored.Price, stored.PublishedAt!.Value, stored.IsPublic));
+        Assert.Equal((12, 9.5m, new DateTime(2026, 1, 2, 3, 4, 5), true, 5000000000L), (stored.Pages!.Value, stored.Price, stored.PublishedAt!.Value, stored.IsPublic, stored.Views));
         var updated = database2.Documents.Single(d => d.Id == existing.Id);
         Assert.Equal(("after", (int?)null), (updated.Title, updated.Pages));
+        Assert.Equal("untouched", database2.Documents.Single(d => d.Id == untouched.Id).Title);
     }
 
     [Fact]
@@ -251,13 +257,14 @@ public class AdministrationTests(ServerFixture fixture)
             Length = 2,
             Start = 0
         });
-        var groups = AdvancedRequestHelpers.ExecuteAdvancedRequest(rhContext, new AdvancedRequestDTO
+        var grouped = new AdvancedRequestDTO
         {
             Type = "User",
             Fields = [new FieldDTO("isAdmin"), FieldDTO.Count(new FieldDTO("id")).WithAlias("n").WithGroupBy()],
             Conditions = [mine],
             OrderBy = [new OrderByDTO { Field = "isAdmin" }]
-        });
+        };
+        var groups = AdvancedRequestHelpers.ExecuteAdvancedRequest(rhContext, grouped);
         var count = AdvancedRequestHelpers.GetAdvancedRequestCount(rhContext, new AdvancedRequestDTO
         {
             Type = "User",
@@ -274,11 +281,12 @@ public class AdministrationTests(ServerFixture fixture)
         Assert.Equal((1L, 0L), (Convert.ToInt64(rows[0]["notB"]), Convert.ToInt64(rows[1]["notB"])));
         Assert.Equal(prefix.Length + 2L, Convert.ToInt64(rows[0]["nextLength"]));
         Assert.Equal(new[] { 1L, 2L }, groups.Select(g => Convert.ToInt64(g["n"])));
+        Assert.Equal(2, AdvancedRequestHelpers.GetAdvancedRequestCount(rhContext, grouped));
         Assert.Equal(2, count);
     }
 
     [Fact]
-    public async Task GlobalSearch_finds_the_term_in_the_registered_types_five_rows_at_most()
+    public async Task GlobalSearch_needs_a_sign_in_and_finds_the_term_in_the_registered_types_up_to_the_limit()
     {
         var term = "find-" + Guid.NewGuid().ToString("N")[..8];
         using (var database = new TestDatabase())
@@ -289,7 +297,9 @@ public class AdministrationTests(ServerFixture fixture)
         }
         var user = ServerFixture.CreateUser();
         GlobalSearchTypesManager.RegisterColumn("User", "username");
-        using var socket = await fixture.ConnectAsync();
+        using var anonymous = await fixture.ConnectAsync();
+        Assert.Equal(-4, Status(await ServerFixture.SendAsync(anonymous, "GlobalSearch", new { searchTerm = term, types = new Dictionary<string, object> { ["Document"] = new { } } })));
+        using var socket = await fixture.SignInAsync(user);
 
         var reply = await ServerFixture.SendAsync(socket, "GlobalSearch", new
         {
@@ -305,10 +315,13 @@ public class AdministrationTests(ServerFixture fixture)
             }
         });
         var users = await ServerFixture.SendAsync(socket, "GlobalSearch", new { searchTerm = user.Username, types = new Dictionary<string, object> { ["User"] = new { } } });
+        var two = await ServerFixture.SendAsync(socket, "GlobalSearch", new { searchTerm = term, limit = 2, types = new Dictionary<string, object> { ["Document"] = new { } } });
 
         var titles = reply.GetProperty("data").GetProperty("Document").EnumerateArray().Select(d => d.GetProperty("Title").GetString()).ToArray();
         Assert.Equal(Enumerable.Range(1, 5).Select(i => $"{term}-{6 - i}"), titles);
         Assert.Empty(reply.GetProperty("data").GetProperty("User").EnumerateArray());
+        Assert.Equal(6, reply.GetProperty("count").GetInt64());
+        Assert.Equal((2, 7L), (two.GetProperty("data").GetProperty("Document").GetArrayLength(), two.GetProperty("count").GetInt64()));
         Assert.Equal(user.Username, users.GetProperty("data").GetProperty("User")[0].GetProperty("username").GetString());
     }
 }

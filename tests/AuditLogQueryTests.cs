@@ -97,6 +97,7 @@ public class AuditLogQueryTests(ServerFixture fixture)
         var names = await QueryAsync(socket, "GetAuditLogs", marker, extra: new { unique = true, returnColumns = new[] { "Username" }, orderBy = new[] { new { field = "Username", direction = "DESC" } } });
         var dates = await QueryAsync(socket, "GetAuditLogs", marker, extra: new { unique = true, returnColumns = new[] { "CreatedAt" } });
         var deletions = await QueryAsync(socket, "GetAuditLogs", marker, extra: new { unique = true, returnColumns = new[] { "DeletedAt" } });
+        var unknownFirst = await QueryAsync(socket, "GetAuditLogs", marker, extra: new { orderBy = new[] { new { field = "Unknown", direction = "DESC" }, new { field = "Action", direction = "ASC" } } });
 
         Assert.Equal(new[] { rows[1].Id, rows[2].Id, rows[0].Id }.Select(id => id.ToString()), Column(ordered, "Id"));
         Assert.Equal(new[] { rows[2].Id.ToString() }, Column(page, "Id"));
@@ -104,6 +105,7 @@ public class AuditLogQueryTests(ServerFixture fixture)
         Assert.Equal(new[] { "bob", "ann" }, Column(names, "Username"));
         Assert.Equal(2, Column(dates, "CreatedAt").Length);
         Assert.Equal(2, Column(deletions, "DeletedAt").Length);
+        Assert.Equal(rows[0].Id.ToString(), Column(unknownFirst, "Id")[0]);
     }
 
     [Fact]

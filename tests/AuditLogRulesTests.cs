@@ -92,6 +92,8 @@ public class AuditLogRulesTests
     {
         Assert.Equal(new DateTime(2026, 1, 3, 0, 0, 0, DateTimeKind.Utc), AuditLogPredicates.ParseDateTime(Json("1767398400000")));
         Assert.Null(AuditLogPredicates.ParseDateTime(null));
+        var withOffset = AuditLogPredicates.ParseDateTime("2026-01-03T10:00:00+02:00")!.Value;
+        Assert.Equal((new DateTime(2026, 1, 3, 8, 0, 0), DateTimeKind.Utc), (withOffset, withOffset.Kind));
         Assert.Equal((true, false, null), (AuditLogPredicates.ParseBool("TRUE"), AuditLogPredicates.ParseBool(Json("0")), AuditLogPredicates.ParseBool("no")));
         Assert.Equal("12", AuditLogPredicates.ExtractString(Json("12")));
         Assert.Null(AuditLogPredicates.ExtractString(Json("null")));

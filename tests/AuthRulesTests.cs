@@ -21,8 +21,8 @@ public class AuthRulesTests
 {
     private static string SignedWithTheServerKey(IEnumerable<Claim> claims, DateTime notBefore, DateTime expires)
     {
-        var secret = Environment.Get("JWT_SECRET", "DefaultJwtSecret").PadRight(32, '_')[..32];
-        var credentials = new SigningCredentials(new SymmetricSecurityKey(Encoding.ASCII.GetBytes(secret)), SecurityAlgorithms.HmacSha256);
+        var key = (SecurityKey)typeof(TokenService).GetField("SecurityKey", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        var credentials = new SigningCredentials(key, SecurityAlgorithms.HmacSha256);
         return new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(claims: claims, notBefore: notBefore, expires: expires, signingCredentials: credentials));
     }
 

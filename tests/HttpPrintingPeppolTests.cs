@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using FENREVIA.Framework.Backend.RequestHandlers.Printing;
@@ -55,7 +56,7 @@ public class HttpPrintingPeppolTests(ServerFixture fixture)
     [Fact]
     public async Task Http_requests_are_refused_without_id_data_or_name_and_answer_options_and_raw_handlers()
     {
-        foreach (var (id, data) in new[] { ((string?)null, "{}"), (Guid.NewGuid().ToString(), null), ("not-a-guid", "{}") })
+        foreach (var (id, data) in new[] { ((string?)null, "{}"), (Guid.NewGuid().ToString(), null), ("not-a-guid", "{}"), (Guid.NewGuid().ToString(), "{not json") })
         {
             var refused = await Client.PostAsync(HttpUrl.Value + "UploadNote", Form(id, data));
             Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
@@ -69,6 +70,46 @@ public class HttpPrintingPeppolTests(ServerFixture fixture)
 
         var raw = await Client.PostAsync(HttpUrl.Value + "DownloadNote", Form(Guid.NewGuid().ToString(), "{}"));
         Assert.Equal("raw note", await raw.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task Servers_retry_a_busy_port_stay_stopped_and_never_start_without_their_certificate()
+    {
+        int httpPort = ServerFixture.FreePort(), webSocketPort = ServerFixture.FreePort();
+        var busy = new[] { new TcpListener(IPAddress.Loopback, httpPort), new TcpListener(IPAddress.Loopback, webSocketPort) };
+        foreach (var listener in busy)
+            listener.Start();
+        Environment.Set("HTTP_HOST", "127.0.0.1");
+        Environment.Set("HTTP_PORT", httpPort.ToString());
+        var httpServer = new HttpServer<BaseDatabase>(typeof(ServerFixture).Assembly);
+        httpServer.Start();
+        Environment.Set("WEBSOCKET_PORT", webSocketPort.ToString());
+        new WebSocketServer<BaseDatabase>(typeof(ServerFixture).Assembly).Start();
+        await Task.Delay(1000);
+        foreach (var listener in busy)
+            listener.Stop();
+
+        ServerFixture.WaitForPort(httpPort);
+        ServerFixture.WaitForPort(webSocketPort);
+        var reply = await Client.PostAsync($"http://127.0.0.1:{httpPort}/UploadNote", Form(Guid.NewGuid().ToString(), "{}"));
+        Assert.Equal(HttpStatusCode.OK, reply.StatusCode);
+        httpServer.Stop();
+        await Task.Delay(1000);
+        Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", httpPort));
+
+        var securePort = ServerFixture.FreePort();
+        Environment.Set("WEBSOCKET_PORT", securePort.ToString());
+        Environment.Set("WEBSOCKET_CERT_FILE", "missing-certificate.pfx");
+        try
+        {
+            new WebSocketServer<BaseDatabase>(typeof(ServerFixture).Assembly).Start();
+            await Task.Delay(2000);
+            Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", securePort));
+        }
+        finally
+        {
+            Environment.Set("WEBSOCKET_CERT_FILE", "");
+        }
     }
 
     [Fact]

@@ -27,6 +27,18 @@ public class QueryRulesTests
         Assert.Equal("2.25", Json("2.25").FormatValue());
         Assert.Equal(("1", "0"), (true.FormatValue(), Json("false").FormatValue()));
         Assert.Equal("\"2026-01-02T03:04:05Z\"", new DateTime(2026, 1, 2, 3, 4, 5).FormatValue());
+        var zone = System.Environment.GetEnvironmentVariable("TZ");
+        System.Environment.SetEnvironmentVariable("TZ", "Europe/Brussels");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            Assert.Equal("\"2026-01-02T02:04:05Z\"", new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Local).FormatValue());
+        }
+        finally
+        {
+            System.Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
         Assert.Equal("1 AND 2", new[] { 1, 2 }.FormatValue(" AND "));
         Assert.Equal("\"a\",3", Json("[\"a\", 3]").FormatValue());
         Assert.Equal("\"" + Guid.Empty + "\"", Guid.Empty.FormatValue());

@@ -36,4 +36,7 @@ public class Document : ArchivableBaseModel
 
     [ForeignKey("IdOwner"), JsonPropertyName("owner")]
     public User? Owner { get; set; }
+
+    [Column("Views"), JsonPropertyName("views")]
+    public long Views { get; set; }
 }

@@ -236,6 +236,9 @@ public class AdvancedRequestHelpers
 	public static string GetAdvancedRequestSql(AdvancedRequestDTO request, bool count = false, bool includeLimits = true)
 	{
 		var selectsAndJoins = ResolveFieldsAndJoins(request.Type, request.Fields, request.Conditions);
+		// Unique or grouped rows are counted on the rows the request gives, not on the table's rows
+		if (count && (request.Unique || selectsAndJoins.GroupByText != null))
+			return $"SELECT COUNT(*) as `count` FROM ({GetAdvancedRequestSql(request, includeLimits: false)}) c";
 		var selectText = count ? "COUNT(*) as `count`" : selectsAndJoins.SelectText;
 		var distinctText = request.Unique ? "DISTINCT " : "";
 		var fromText = "\nFROM " + TypesManager.GetTableName(request.Type) + " a";

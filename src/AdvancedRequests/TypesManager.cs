@@ -13,19 +13,25 @@ public static class TypesManager
     private static Dictionary<string, Dictionary<string, string>> ColumnTypes = new();
     private static Dictionary<string, Dictionary<string, string[]>> ColumnForeignKey = new();
     private static Dictionary<string, Dictionary<string, string>> ForeignKeyTypes = new();
-    private static bool isInitialized = false;
+    private static volatile bool isInitialized = false;
+    private static readonly object initializeLock = new();
 
     public static void Initialize(Assembly? assembly = null)
     {
         if (isInitialized) return;
 
-        if (assembly is not null)
-            RegisterAssembly(assembly);
-        RegisterAssembly(Assembly.GetEntryAssembly()!);
-        RegisterAssembly(Assembly.GetExecutingAssembly());
+        lock (initializeLock)
+        {
+            if (isInitialized) return;
 
-        isInitialized = true;
+            // The entry assembly is registered below, so it is not registered twice
+            if (assembly is not null && assembly != Assembly.GetEntryAssembly())
+                RegisterAssembly(assembly);
+            RegisterAssembly(Assembly.GetEntryAssembly()!);
+            RegisterAssembly(Assembly.GetExecutingAssembly());
 
+            isInitialized = true;
+        }
     }
 
     private static void RegisterAssembly(Assembly assembly)

@@ -60,7 +60,7 @@ public class GetArchivedAuditLogsRequestHandler :
                 "DisplayName"    => AddOrder<string?>(ordered, query, log => log.DisplayName, desc),
                 "Success"        => AddOrder<bool>(ordered, query, log => log.Success, desc),
                 "DeletedAt"      => AddOrder<DateTime?>(ordered, query, log => log.DeletedAt, desc),
-                _                => ordered ?? AddOrder<DateTime>(ordered, query, log => log.CreatedAt, true),
+                _                => ordered,
             };
         }
         return ordered ?? query.OrderByDescending(log => log.CreatedAt);

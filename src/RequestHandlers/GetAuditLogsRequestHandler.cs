@@ -70,7 +70,7 @@ public class GetAuditLogsRequestHandler : AuditLogQueryHandlerBase<AuditLog>
                 "DisplayName" => AddOrder(ordered, query, log => log.DisplayName, desc),
                 "Success" => AddOrder(ordered, query, log => log.Success, desc),
                 "DeletedAt" => AddOrder(ordered, query, log => log.DeletedAt, desc),
-                _ => ordered ?? AddOrder(ordered, query, log => log.CreatedAt, true)
+                _ => ordered
             };
         }
 

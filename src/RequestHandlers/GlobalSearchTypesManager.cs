@@ -15,6 +15,7 @@ namespace FENREVIA.Framework.Backend.RequestHandlers
     public static class GlobalSearchTypesManager
     {
         private static bool _Initialized = false;
+        private static readonly object _InitLock = new object();
         private static Dictionary<string, GlobalSearchTypeDefinition> _Definitions = new Dictionary<string, GlobalSearchTypeDefinition>();
 
         public static GlobalSearchTypeDefinition? GetDefinition(string type)
@@ -80,7 +81,8 @@ namespace FENREVIA.Framework.Backend.RequestHandlers
             string type,
             string searchTerm,
             ConditionDTO[]? conditions = null,
-            OrderByDTO[]? orderBy = null)
+            OrderByDTO[]? orderBy = null,
+            int limit = 5)
         {
             Init();
             var typeDef = GetDefinition(type);
@@ -91,7 +93,8 @@ namespace FENREVIA.Framework.Backend.RequestHandlers
             {
                 Columns = columnsToSearch.Concat(additionalColumns).Concat(["DeletedAt"]).ToArray(),
                 Start = 0,
-                Length = 5,
+                Length = limit,
+                GetCount = true,
                 Conditions = (conditions ?? Array.Empty<ConditionDTO>()).Concat([
                     new ConditionDTO
                     {
@@ -113,14 +116,19 @@ namespace FENREVIA.Framework.Backend.RequestHandlers
 
         public static void Init(Assembly? assembly = null)
         {
-            if (!_Initialized)
+            // Another thread waits here until the registry is complete; the flag is set first since
+            // RegisterColumn calls Init again on this thread.
+            lock (_InitLock)
             {
-                _Initialized = true;
-                _Definitions = new Dictionary<string, GlobalSearchTypeDefinition>();
-                if (assembly != null)
-                    RegisterAssembly(assembly);
-                RegisterAssembly(Assembly.GetEntryAssembly());
-                RegisterAssembly(Assembly.GetExecutingAssembly());
+                if (!_Initialized)
+                {
+                    _Initialized = true;
+                    _Definitions = new Dictionary<string, GlobalSearchTypeDefinition>();
+                    if (assembly != null)
+                        RegisterAssembly(assembly);
+                    RegisterAssembly(Assembly.GetEntryAssembly());
+                    RegisterAssembly(Assembly.GetExecutingAssembly());
+                }
             }
         }
 

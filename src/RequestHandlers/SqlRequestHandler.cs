@@ -220,14 +220,14 @@ namespace FENREVIA.Framework.Backend.RequestHandlers
 			long count = 0;
 			if (req.GetCount)
 			{
-				var countSql = $"SELECT COUNT({(req.Unique ? "DISTINCT" : "*")}) FROM ({innerSql}) a {condition}";
+				var countSql = $"SELECT COUNT(*) FROM (SELECT {(req.Unique ? "DISTINCT" : "")} * FROM ({innerSql}) a {condition}) a";
 				count = rhContext.Database.ExecuteScalar<long>(countSql);
 			}
 			var dt = new List<Dictionary<string, object>>();
 			var columns = req.ReturnColumns ?? req.Columns ?? [];
 			if (columns.Length > 0)
 			{
-				var selected = string.Join(", ", columns.Select((c, i) => $"IFNULL(a.`{EscapeIdentifier(c)}`, {GetColumnTypeDefaultValue(req.ColumnTypes?[i] ?? "text")}) as `{EscapeIdentifier(c)}`"));
+				var selected = string.Join(", ", columns.Select((c, i) => $"IFNULL(a.`{EscapeIdentifier(c)}`, {GetColumnTypeDefaultValue(req.ColumnTypes?.ElementAtOrDefault(i) ?? "text")}) as `{EscapeIdentifier(c)}`"));
 				var query = $"SELECT {(req.Unique ? "DISTINCT" : "")} {selected} FROM ({innerSql}) a {condition} {orderBy} {limitOffset}";
 				dt = rhContext.Database.ExecuteQuery(query);
 			}

@@ -224,6 +224,7 @@ namespace FENREVIA.Framework.Backend.RequestHandlers;
                     System.Text.Json.JsonValueKind.String => jsonElement.GetString(),
                     System.Text.Json.JsonValueKind.True => true,
                     System.Text.Json.JsonValueKind.False => false,
+                    System.Text.Json.JsonValueKind.Number => System.Text.Json.JsonSerializer.Deserialize(jsonElement, propertyInfo.PropertyType),
                     _ => null,
                 });
             }
@@ -300,6 +301,9 @@ namespace FENREVIA.Framework.Backend.RequestHandlers;
             }
             catch (Exception e)
             {
+                // The properties set before the failure are not saved either
+                if (dbSet.Local.FirstOrDefault(local => local.Id == updatedEntity.Key) is TEntity failed)
+                    rhContext.Database.Entry(failed).State = EntityState.Detached;
                 response.Results[updatedEntity.Key] = new UdateSqlRequestResultDTO
                 {
                     Status = UpdateSqlRequestStatus.Error,

@@ -62,9 +62,10 @@ namespace FENREVIA.Framework.Backend.Utils
             }
 
             // Date and Time Data
-            if (value is DateTime)
+            if (value is DateTime dateTime)
             {
-                return string.Format("\"{0}\"", ((DateTime)value).ToString("yyyy-MM-ddTHH:mm:ssZ"));
+                // A local time is turned into UTC before it is labelled as such
+                return string.Format("\"{0}\"", (dateTime.Kind == DateTimeKind.Local ? dateTime.ToUniversalTime() : dateTime).ToString("yyyy-MM-ddTHH:mm:ssZ"));
             }
 
             // Array (not mysql type, used internal)

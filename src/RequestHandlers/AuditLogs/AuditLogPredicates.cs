@@ -368,7 +368,8 @@ public static class AuditLogPredicates
             return null;
         }
 
-        return DateTime.TryParse(text, out var parsed) ? parsed : null;
+        // A text with an offset is turned into UTC, as epoch numbers are
+        return DateTime.TryParse(text, null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var parsed) ? parsed : null;
     }
 
     public static List<string>? ParseStringArray(object? value)
