@@ -19,3 +19,34 @@ public class GenericGetResponseDTO<TEntity>
     [JsonPropertyName("data")]
     public TEntity Data { get; set; }
 }
+
+[AuthenticationNeeded]
+public abstract class GenericGetRequestHandler<TEntity> : WebSocketRequestHandler<GenericGetRequestDTO, GenericGetResponseDTO<TEntity>> where TEntity : BaseModel, new()
+{
+    public virtual QueryableGetter<TEntity> QueryableGetter => new QueryableGetter<TEntity>((rhContext) => {
+        return rhContext.Database.GetDbSet<TEntity>();
+    });
+
+    public override async Task<GenericGetResponseDTO<TEntity>> HandleRequest(RequestHandlerContext rhContext, GenericGetRequestDTO requestDto)
+    {
+        var queryable = QueryableGetter(rhContext);
+        if (queryable == null)
+        {
+            throw new Exception($"DbSet for {typeof(TEntity).Name} (in {Name}) not found");
+        }
+        var data = queryable.Get(requestDto.Id);
+        if (data == null)
+        {
+            return new GenericGetResponseDTO<TEntity>
+            {
+                Status = GenericGetStatus.NotFound,
+                Data = new TEntity()
+            };
+        }
+        return new GenericGetResponseDTO<TEntity>
+        {
+            Status = GenericGetStatus.Success,
+            Data = data
+        };
+    }
+}
