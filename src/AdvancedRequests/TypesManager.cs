@@ -95,21 +95,21 @@ public static class TypesManager
                 var inversePropertyAttribute = property.GetCustomAttribute<InversePropertyAttribute>();
                 if (inversePropertyAttribute is not null && inversePropertyAttribute.Property is not null && property.PropertyType.Name == "IList`1" && property.PropertyType.GenericTypeArguments.Length > 0 && notMappedAttribute is null)
                 {
-                    var odierType = property.PropertyType.GenericTypeArguments[0];
-                    var odierProperty = odierType.GetProperty(inversePropertyAttribute.Property);
-                    if (odierProperty is null)
+                    var otherType = property.PropertyType.GenericTypeArguments[0];
+                    var otherProperty = otherType.GetProperty(inversePropertyAttribute.Property);
+                    if (otherProperty is null)
                         throw new AdvancedRequestException($"InverseProperty {inversePropertyAttribute.Property} not found in {property.PropertyType.GenericTypeArguments[0].Name}");
-                    var odierForeignKeyAttribute = odierProperty.GetCustomAttribute<ForeignKeyAttribute>();
-                    if (odierForeignKeyAttribute is null)
+                    var otherForeignKeyAttribute = otherProperty.GetCustomAttribute<ForeignKeyAttribute>();
+                    if (otherForeignKeyAttribute is null)
                         throw new AdvancedRequestException($"InverseProperty {inversePropertyAttribute.Property} does not have a ForeignKey attribute");
-                    var odierColumnsNames = $"{odierForeignKeyAttribute.Name},Id"
+                    var otherColumnNames = $"{otherForeignKeyAttribute.Name},Id"
                         .Split(',')
                         .Select(name => ColumnNames[property.PropertyType.GenericTypeArguments[0].Name][name])
                         .ToArray();
-                    modelForeignKeys.Add(property.Name, odierColumnsNames);
+                    modelForeignKeys.Add(property.Name, otherColumnNames);
                     modelForeignKeyTypes.Add(property.Name, property.PropertyType.GenericTypeArguments[0].Name);
                     var camelCaseProperty = StringUtils.ToCamelCase(property.Name);
-                    modelForeignKeys.Add(camelCaseProperty, odierColumnsNames);
+                    modelForeignKeys.Add(camelCaseProperty, otherColumnNames);
                     modelForeignKeyTypes.Add(camelCaseProperty, property.PropertyType.GenericTypeArguments[0].Name);
                 }
             }

@@ -12,12 +12,12 @@ public class AuthenticateRequestHandler : WebSocketRequestHandler<AuthenticateRe
     public override async Task<AuthenticateResponseDTO> HandleRequest(RequestHandlerContext rhContext, AuthenticateRequestDTO requestDto)
     {
         AuthenticateStatus status = AuthenticateStatus.Unknown;
-        FENREVIA.Framework.Backend.Models.User? session = null;
+        FENREVIA.Framework.Backend.Models.User? user = null;
         try
         {
-            var user = AuthService.Authenticate(rhContext, requestDto.Token);
+            var session = AuthService.Authenticate(rhContext, requestDto.Token);
             status = AuthenticateStatus.Success;
-            session = user.User;
+            user = session.User;
         }
         // user control exceptions
         catch (ExpiredTokenException)
@@ -42,7 +42,7 @@ public class AuthenticateRequestHandler : WebSocketRequestHandler<AuthenticateRe
         return new AuthenticateResponseDTO()
         {
             Status = status,
-            User = session
+            User = user
         }; 
     }
 }

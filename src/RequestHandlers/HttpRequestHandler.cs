@@ -8,10 +8,10 @@ namespace FENREVIA.Framework.Backend.RequestHandlers
 	{
 		public virtual async Task<object> HandleRequest(RequestHandlerContext rhContext, object request, Dictionary<string, FilePart> files)
 		{
-			var request2 = request as TReq;
-			if (request2 == null)
+			var httpRequest = request as TReq;
+			if (httpRequest == null)
 				throw new InvalidRequestException("Invalid request");
-			return await HandleRequest(rhContext, request2, files);
+			return await HandleRequest(rhContext, httpRequest, files);
 		}
 		public abstract Task<TRes> HandleRequest(RequestHandlerContext rhContext, TReq request, Dictionary<string, FilePart> files);
 	}
