@@ -51,8 +51,6 @@ public class BaseDatabase : DbContext
     /// <param name="optionsBuilder"></param>
     protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
     {
-        string contextEnvironment = Environment.Get("DEPLOY_ENV", "dev");
-
         // Retrieve database ID
         string databaseHost = Environment.Get("DATABASE_HOST", DefaultDatabaseHost);
         string databasePort = Environment.Get("DATABASE_PORT", DefaultDatabasePort);

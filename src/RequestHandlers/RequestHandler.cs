@@ -2,7 +2,6 @@ using FENREVIA.Framework.Backend.Exceptions;
 using FENREVIA.Framework.Backend.Models;
 using FENREVIA.Framework.Backend.RequestHandlers.Attributes;
 using HttpMultipartParser;
-using FENREVIA.Framework.Backend.RequestHandlers.Attributes;
 using SuperSocket.Channel;
 using System.Reflection;
 

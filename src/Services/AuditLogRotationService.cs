@@ -204,14 +204,12 @@ public sealed class AuditLogRotationService : IDisposable
         {
             archived = await ArchiveAsync(cancellationToken);
 
-            int purgedAfterArchive = 0;
             // Purge runs only after archiving finished without throwing. A failed archive step
             // skips the purge for this pass.
             if (_options.Archive.RetentionPeriod is { } archiveRetention)
             {
-                purgedAfterArchive = await PurgeArchiveAsync(archiveRetention, cancellationToken);
+                purged = await PurgeArchiveAsync(archiveRetention, cancellationToken);
             }
-            purged = purgedAfterArchive;
 
             // Counts change only on success. On failure they keep their previous values, even if
             // some batches already committed.

@@ -23,22 +23,22 @@ namespace FENREVIA.Framework.Backend.Utils
         /// </remarks>
         public static string FormatValue(this object value, string arraySeparator = ",")
         {
-            if (value == null || value is DBNull || value is JsonElement && ((JsonElement)value).ValueKind == JsonValueKind.Null)
+            if (value == null || value is DBNull || value is JsonElement { ValueKind: JsonValueKind.Null })
             {
                 return "NULL";
             }
 
             // String Data (varchar, char, text, json)
             // Replace \ by \\ and " by \"
-            if (value is string || value is JsonElement && ((JsonElement)value).ValueKind == JsonValueKind.String)
+            if (value is string || value is JsonElement { ValueKind: JsonValueKind.String })
             {
                 return string.Format("\"{0}\"", _StringEscapeRegex.Replace(value.ToString(), _StringEscapeEvaluator));
             }
 
             // Numeric Data
-            if (value is JsonElement && ((JsonElement)value).ValueKind == JsonValueKind.Number)
+            if (value is JsonElement { ValueKind: JsonValueKind.Number } number)
             {
-                return ((JsonElement)value).GetDecimal().ToString(CultureInfo.InvariantCulture);
+                return number.GetDecimal().ToString(CultureInfo.InvariantCulture);
             }
 
             if (value is int || value is float || value is double || value is decimal
@@ -49,9 +49,9 @@ namespace FENREVIA.Framework.Backend.Utils
             }
 
             // Numeric Data: Bool (0, 1)
-            if (value is bool || value is JsonElement && (((JsonElement)value).ValueKind == JsonValueKind.True || ((JsonElement)value).ValueKind == JsonValueKind.False))
+            if (value is bool || value is JsonElement { ValueKind: JsonValueKind.True or JsonValueKind.False })
             {
-                bool isTrue = value is bool boolValue ? boolValue : ((JsonElement)value).ValueKind == JsonValueKind.True;
+                bool isTrue = value is bool boolValue ? boolValue : value is JsonElement { ValueKind: JsonValueKind.True };
                 if (isTrue)
                 {
                     return "1";
@@ -76,9 +76,9 @@ namespace FENREVIA.Framework.Backend.Utils
             }
 
             // JSON array: each element is formatted on its own
-            if (value is JsonElement && ((JsonElement)value).ValueKind == JsonValueKind.Array)
+            if (value is JsonElement { ValueKind: JsonValueKind.Array } array)
             {
-                return string.Join(arraySeparator, ((JsonElement)value).EnumerateArray().Select(e => FormatValue(e)));
+                return string.Join(arraySeparator, array.EnumerateArray().Select(e => FormatValue(e)));
             }
 
             return string.Format("\"{0}\"", _StringEscapeRegex.Replace(value.ToString(), _StringEscapeEvaluator)); // General fallback

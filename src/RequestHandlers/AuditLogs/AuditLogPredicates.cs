@@ -5,8 +5,6 @@ namespace FENREVIA.Framework.Backend.RequestHandlers.AuditLogs;
 
 public static class AuditLogPredicates
 {
-    private static readonly DateTime UnixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-
     public static Expression<Func<T, bool>>? BuildStringPredicate<T>(
         Expression<Func<T, string?>> selector,
         string operation,
@@ -233,8 +231,7 @@ public static class AuditLogPredicates
 
         if (operation == "isNull")
         {
-            var nullCheck = Expression.Lambda<Func<T, bool>>(Expression.Equal(selector.Body, Expression.Constant(null, typeof(DateTime?))), parameter);
-            return nullCheck;
+            return Expression.Lambda<Func<T, bool>>(Expression.Equal(selector.Body, Expression.Constant(null, typeof(DateTime?))), parameter);
         }
 
         if (operation == "isNotNull")
@@ -352,12 +349,12 @@ public static class AuditLogPredicates
             {
                 if (element.TryGetInt64(out var epoch))
                 {
-                    return UnixEpoch.AddMilliseconds(epoch);
+                    return DateTime.UnixEpoch.AddMilliseconds(epoch);
                 }
 
                 if (element.TryGetDouble(out var epochDouble))
                 {
-                    return UnixEpoch.AddMilliseconds(epochDouble);
+                    return DateTime.UnixEpoch.AddMilliseconds(epochDouble);
                 }
             }
         }
