@@ -71,11 +71,11 @@ public static class Environment
     {
         string stringValue = Get(name) ?? "";
         // Parsing follows the current culture: under de-DE, "1.5" reads as 15.
-        if (string.IsNullOrWhiteSpace(stringValue) || !double.TryParse(stringValue, out var intValue))
+        if (string.IsNullOrWhiteSpace(stringValue) || !double.TryParse(stringValue, out var doubleValue))
         {
             return defaultValue;
         }
-        return intValue;
+        return doubleValue;
     }
 
     /// <summary>

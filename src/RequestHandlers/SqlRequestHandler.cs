@@ -204,7 +204,7 @@ namespace FENREVIA.Framework.Backend.RequestHandlers
 			var limitOffset = req.Length > 0 ?
 				$"LIMIT {req.Length} OFFSET {req.Start}" : "";
 
-			Dictionary<string, object> data = null;
+			Dictionary<string, object> totals = null;
 			if (req.TotalColumns != null)
 			{
 				var invalidColumnFunctionNames = req.TotalColumns.Keys.Where(key => !TOTAL_COLUMN_FUNCTION_NAMES.Contains(req.TotalColumns[key].ToLower()));
@@ -215,7 +215,7 @@ namespace FENREVIA.Framework.Backend.RequestHandlers
 
 				var selected = string.Join(", ", req.TotalColumns.Keys.Select(key => $"{req.TotalColumns[key].ToUpper()}(a.`{EscapeIdentifier(key)}`) AS `{EscapeIdentifier(key)}`"));
 				var totalsSql = $"SELECT {selected} FROM ({innerSql}) a {condition}";
-				data = rhContext.Database.ExecuteQuery(totalsSql).FirstOrDefault();
+				totals = rhContext.Database.ExecuteQuery(totalsSql).FirstOrDefault();
 			}
 			long count = 0;
 			if (req.GetCount)
@@ -223,19 +223,19 @@ namespace FENREVIA.Framework.Backend.RequestHandlers
 				var countSql = $"SELECT COUNT(*) FROM (SELECT {(req.Unique ? "DISTINCT" : "")} * FROM ({innerSql}) a {condition}) a";
 				count = rhContext.Database.ExecuteScalar<long>(countSql);
 			}
-			var dt = new List<Dictionary<string, object>>();
+			var rows = new List<Dictionary<string, object>>();
 			var columns = req.ReturnColumns ?? req.Columns ?? [];
 			if (columns.Length > 0)
 			{
 				var selected = string.Join(", ", columns.Select((c, i) => $"IFNULL(a.`{EscapeIdentifier(c)}`, {GetColumnTypeDefaultValue(req.ColumnTypes?.ElementAtOrDefault(i) ?? "text")}) as `{EscapeIdentifier(c)}`"));
 				var query = $"SELECT {(req.Unique ? "DISTINCT" : "")} {selected} FROM ({innerSql}) a {condition} {orderBy} {limitOffset}";
-				dt = rhContext.Database.ExecuteQuery(query);
+				rows = rhContext.Database.ExecuteQuery(query);
 			}
 			return new SqlResponseDTO()
 			{
-				Data = dt,
+				Data = rows,
 				Count = count,
-				Totals = data,
+				Totals = totals,
 			};
 		}
 		public override async Task<SqlResponseDTO> HandleRequest(RequestHandlerContext rhContext, SqlRequestDTO requestDto)
