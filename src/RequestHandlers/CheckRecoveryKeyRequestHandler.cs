@@ -13,7 +13,7 @@ public class CheckRecoveryKeyRequestHandler : WebSocketRequestHandler<CheckRecov
     {
         try
         {
-            var user = AuthService.GetUserByRecoveryKey(rhContext, requestDto.Key);
+            AuthService.GetUserByRecoveryKey(rhContext, requestDto.Key);
             return new()
             {
                 Status = CheckRecoveryKeyStatus.Success

@@ -5,7 +5,6 @@ using System.Text.Json.Serialization;
 using SuperSocket.Channel;
 using FENREVIA.Framework.Backend.Exceptions;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.ChangeTracking;
 using System.Reflection;
 
 namespace FENREVIA.Framework.Backend.RequestHandlers;
@@ -267,8 +266,6 @@ public abstract class UpdateSqlRequestHandler<TEntity> : WebSocketRequestHandler
         if (dbSet == null)
             throw new RequestHandlerException($"DbSet for type '{request.Type}' not found.");
 
-        IQueryable<TEntity> queryable = dbSet.AsQueryable();
-
 
         // Add new entities
         foreach (KeyValuePair<Guid, Dictionary<string, object?>> addedEntity in request.Added)
@@ -285,7 +282,7 @@ public abstract class UpdateSqlRequestHandler<TEntity> : WebSocketRequestHandler
                 }
 
                 // Add the entity to the database
-                EntityEntry<TEntity> result = await dbSet.AddAsync(entity);
+                await dbSet.AddAsync(entity);
 
             }
             catch (Exception e)
